@@ -20,7 +20,6 @@ namespace CampaignServer
 {
 	class Prospect
 	{
-		public string[] Fields;
 		public string Password;
 		public int Id;
 		public string Address;
@@ -218,7 +217,7 @@ namespace CampaignServer
 				for (int i = 1; i < rows.Length; i++)
 				{
 					string[] fields = rows[i].Split('\t');
-					Prospect prospect = new Prospect { Fields = fields, Id = ++lastProspectId, Password = NewPassword() };
+					Prospect prospect = new Prospect { Id = ++lastProspectId, Password = NewPassword() };
 					prospect.Address = NewAddress(list, fields[first] + fields[last]);
 					list.Prospects.Add(prospect);
 					table.Append(string.Join("\t", fields) + "\t" + prospect.Password + "\t" + prospect.Id + "\t" + prospect.Address + "\r\n");
