@@ -66,7 +66,7 @@ namespace CampaignServer
 			HttpListenerRequest request = context.Request;
 			int status = 200;
 			string contentType = "text/plain";
-			byte[] reply;
+			byte[] reply = null;
 			try
 			{
 				byte[] body = ReadAll(request.InputStream);
@@ -77,18 +77,13 @@ namespace CampaignServer
 				{
 					lock (state)
 						files.TryGetValue(path.Substring("/temp/".Length), out reply);
-					if (reply == null)
-					{
-						status = 404;
-						reply = Encoding.UTF8.GetBytes("not found");
-					}
 				}
 				else if (request.HttpMethod == "POST" && path == "/services/LWC")
 				{
 					contentType = "text/xml; charset=utf-8";
 					reply = Encoding.UTF8.GetBytes(Soap(XDocument.Parse(Encoding.UTF8.GetString(body)), "http://" + request.Url.Authority));
 				}
-				else
+				if (reply == null)
 				{
 					status = 404;
 					reply = Encoding.UTF8.GetBytes("not found");
