@@ -17,6 +17,7 @@ using System.Collections.Specialized;
 using PURLGenerator.LWC;
 using System.ServiceModel;
 using System.Security.Cryptography;
+using System.Globalization;
 using MindFireForDesignerSettings;
 using adobe_color_picker_clone_part_1;
 
@@ -375,37 +376,37 @@ namespace PURLGenerator
 		}
 
 		//on alloue un nom de fichier cache pour chaque resultats serveur
-		// /tmp/$MD5($datafile)_$SHA256($apikey_$apiurl_$listName_$campaignid).cache
-		public static string getCacheFileName(string datafile)
+		// /tmp/$MD5($datafile)_$SHA256($apikey_$apiurl_$listName_$campaignid_$preview).cache
+		public static string getCacheFileName(string datafile, bool preview)
 		{
 			// The name combines the data file's content hash with a SHA-256 hash of the API key,
-			// API URL, list name and campaign ID. Changing either the file or any of these
-			// settings makes a new name, so old results are not reused.
+			// API URL, list name, campaign ID and preview flag. Changing either the file or any of
+			// these settings makes a new name, so old results are not reused.
 			string tmp = Path.GetTempPath();
 
 			//datafile
 			string md5datafile = MD5File(datafile);
 
-			//passkey_apiurl_listname_campaignid
-			string longtext = API_KEY + "_" + API_URL + "_" + CONST_LWC_LIST_NAME + "_" + CONST_LWC_CAMPAIGN_ID;
+			//passkey_apiurl_listname_campaignid_preview
+			string longtext = API_KEY + "_" + API_URL + "_" + CONST_LWC_LIST_NAME + "_" + CONST_LWC_CAMPAIGN_ID + "_" + preview;
 			SHA256 sha = new SHA256Managed();
 			string hashparams = HexStr(sha.ComputeHash(System.Text.Encoding.ASCII.GetBytes(longtext)));
 
 			return tmp + md5datafile + "_" + hashparams + ".cache";
 		}
 
-		public static void createCache(string datafile, string outputFile)
+		public static void createCache(string datafile, string outputFile, bool preview)
 		{
-			string file = getCacheFileName(datafile);
+			string file = getCacheFileName(datafile, preview);
 			// File.Copy without overwrite throws if the cache file exists; Main calls this only
 			// after getFromCache found no file under the same name.
 			File.Copy(outputFile, file);
 		}
-		public static ArrayList getFromCache(string datafile)
+		public static ArrayList getFromCache(string datafile, bool preview)
 		{
 			// Returns null on a miss. On a hit it parses the cached copy of the service's table,
 			// so the result has the same shape as a fresh download.
-			string file = getCacheFileName(datafile);
+			string file = getCacheFileName(datafile, preview);
 			if(File.Exists(file)){
 				Console.WriteLine("PURLGenerator use cache");
 				return parsePURLs(file);
@@ -537,7 +538,7 @@ namespace PURLGenerator
 					fileName = CommandLine["dataSet"].ToString();
 
 					//on regarde d'abord si on a un cache avant de faire le transfert HTTP et les appels SOAP
-					ArrayList alPURLS = getFromCache(fileName);
+					ArrayList alPURLS = getFromCache(fileName, (prev=="true"));
 	
 					// Online steps run in a fixed order: check connectivity, upload the file,
 					// register it with the service, download the results, then cache them. Each
@@ -566,7 +567,7 @@ namespace PURLGenerator
 						//downloading personalized URLs
 						alPURLS = downloadAndParsePURLs(purlLocation);
 
-						createCache(fileName,CONST_LWC_LOCAL_RESULT_FILENAME);
+						createCache(fileName,CONST_LWC_LOCAL_RESULT_FILENAME, (prev=="true"));
 					}
 
 					if (OUTPURLS_FILENAME != null){
@@ -855,7 +856,7 @@ namespace PURLGenerator
 		private static string getPercentageValue(object obj)
 		{
 			string cmyk_val_str = obj.ToString();
-			return (double.Parse(cmyk_val_str) / 100.0).ToString();
+			return (double.Parse(cmyk_val_str) / 100.0).ToString(CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
@@ -974,10 +975,10 @@ namespace PURLGenerator
 					// font size 12 it spans from y-1.2 to y-2.4 below the baseline.
 					if (USEUNDERLINE)
 					{
-						epsData += "0 -" + (PURLFONTSIZE / 10.0) + " rmoveto" + Environment.NewLine;
-						epsData += "0 -" + (PURLFONTSIZE / 10.0) + " rlineto" + Environment.NewLine;
-						epsData += PURLTEXTSHIFTX + " " + (PURLTEXTSHIFTY - (PURLFONTSIZE / 5.0)) + " lineto" + Environment.NewLine;
-						epsData += "0 " + (PURLFONTSIZE / 10.0) + " rlineto" + Environment.NewLine;
+						epsData += "0 -" + (PURLFONTSIZE / 10.0).ToString(CultureInfo.InvariantCulture) + " rmoveto" + Environment.NewLine;
+						epsData += "0 -" + (PURLFONTSIZE / 10.0).ToString(CultureInfo.InvariantCulture) + " rlineto" + Environment.NewLine;
+						epsData += PURLTEXTSHIFTX + " " + (PURLTEXTSHIFTY - (PURLFONTSIZE / 5.0)).ToString(CultureInfo.InvariantCulture) + " lineto" + Environment.NewLine;
+						epsData += "0 " + (PURLFONTSIZE / 10.0).ToString(CultureInfo.InvariantCulture) + " rlineto" + Environment.NewLine;
 						epsData += "fill" + Environment.NewLine;
 					}
 				}

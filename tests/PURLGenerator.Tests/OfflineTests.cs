@@ -73,11 +73,15 @@ namespace PURLGenerator.Tests
 				string output = runner.Write("output.txt", "mary.eps\r\njo.eps");
 				var parameters = Runner.Parameters();
 				parameters["USEUNDERLINE"] = parameters["USEHILIGHT"] = parameters["USEPASSWORD"] = "true";
+				parameters["PURLFONTCOLORM"] = "25";
+				// A locale with a decimal comma must not reach the PostScript numbers.
+				runner.Language = "de_DE.UTF-8";
 				Assert.Equal(0, runner.Run("-dataSet", recipients, "-paramFile", runner.WriteParameters("params.txt", parameters), "-preview", "false", "-output", output, "-width", "300", "-height", "100"));
 				string mary = runner.Read("mary.eps");
 				Assert.StartsWith("%!PS-Adobe-3.0 EPSF-3.0", mary);
 				Assert.Contains("%%BoundingBox: 0 0 300 100", mary);
 				Assert.Contains("/Helvetica-Bold findfont 14 scalefont setfont\n(MaryMajor) show\n/Helvetica findfont 12 scalefont setfont\n(.example.com) show", mary.Replace("\r\n", "\n"));
+				Assert.Contains("0 0.25 0 0 setcmykcolor", mary);
 				Assert.Contains("10 17.6 lineto", mary);
 				Assert.Contains("(ABC123) show", mary);
 				Assert.Contains("(JoSmith) show", runner.Read("jo.eps"));

@@ -53,6 +53,11 @@ namespace PURLGenerator.Tests
 				Assert.Contains("Found preview list [SmartStream Preview]", runner.Output);
 				Assert.Contains("1 into list [SmartStream Preview]", server.Log);
 				Assert.Contains("1 from list [SmartStream Preview] id=", server.Log);
+
+				// Production on the same file and settings still registers on the real list.
+				OnlineRun(runner, recipients, false, "-outpurls", "purls.txt");
+				Assert.DoesNotContain("PURLGenerator use cache", runner.Output);
+				Assert.Contains("1 into list [Spring mailing]", server.Log);
 			}
 		}
 

@@ -20,6 +20,7 @@ namespace PURLGenerator.Tests
 		public static readonly string BinDirectory = AppDomain.CurrentDomain.BaseDirectory;
 		public readonly string Directory = Path.Combine(Path.GetTempPath(), "purl-test-" + Guid.NewGuid().ToString("N"));
 		public string Output = "";
+		public string Language = "C";
 
 		public Runner()
 		{
@@ -94,13 +95,13 @@ namespace PURLGenerator.Tests
 		/// </summary>
 		public int Run(params string[] args)
 		{
-			Process process = Start(Path.Combine(BinDirectory, "PURLGenerator.exe"), args, Directory);
+			Process process = Start(Path.Combine(BinDirectory, "PURLGenerator.exe"), args, Directory, Language);
 			Output = process.StandardOutput.ReadToEnd();
 			process.WaitForExit();
 			return process.ExitCode;
 		}
 
-		public static Process Start(string program, string[] args, string workingDirectory)
+		public static Process Start(string program, string[] args, string workingDirectory, string language = "C")
 		{
 			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
 			{
@@ -108,6 +109,7 @@ namespace PURLGenerator.Tests
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
 			};
+			info.EnvironmentVariables["LANG"] = language;
 			return Process.Start(info);
 		}
 
