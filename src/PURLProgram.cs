@@ -496,8 +496,8 @@ namespace PURLGenerator
 				// ONLINEPROD=true gives online. Values other than exactly "true" or "false" match
 				// no check and keep the default, online.
 				bool mode = true;
-				string xx=htParamsFile["ONLINEPREVIEW"].ToString().Trim().ToLower();
-				string xx2=htParamsFile["ONLINEPROD"].ToString().Trim().ToLower();
+				string onlinePreview=htParamsFile["ONLINEPREVIEW"].ToString().Trim().ToLower();
+				string onlineProd=htParamsFile["ONLINEPROD"].ToString().Trim().ToLower();
 
 				string usePassword = htParamsFile["USEPASSWORD"].ToString().Trim().ToLower();
 
@@ -505,29 +505,29 @@ namespace PURLGenerator
 				// Main logs its generic error.
 				string prev = CommandLine["preview"].ToString().Trim().ToLower();
 
-				if (prev == "true" && xx2 == "false" && (xx == "false"))
+				if (prev == "true" && onlineProd == "false" && (onlinePreview == "false"))
 					mode = false;
 
-				if (prev == "false" && xx2 == "false" && (xx == "false"))
+				if (prev == "false" && onlineProd == "false" && (onlinePreview == "false"))
 					mode = false;
 
-				if (prev == "true" && xx2 == "false" && (xx == "true"))
+				if (prev == "true" && onlineProd == "false" && (onlinePreview == "true"))
 					mode = true;
 
-				if (prev == "false" && xx2 == "false" && (xx == "true"))
+				if (prev == "false" && onlineProd == "false" && (onlinePreview == "true"))
 					mode = false;
 
 
-				if (prev == "true" && xx2 == "true" && (xx == "false"))
+				if (prev == "true" && onlineProd == "true" && (onlinePreview == "false"))
 					mode = false;
 
-				if (prev == "false" && xx2 == "true" && (xx == "false"))
+				if (prev == "false" && onlineProd == "true" && (onlinePreview == "false"))
 					mode = true;
 
-				if (prev == "true" && xx2 == "true" && (xx == "true"))
+				if (prev == "true" && onlineProd == "true" && (onlinePreview == "true"))
 					mode = true;
 
-				if (prev == "false" && xx2 == "true" && (xx == "true"))
+				if (prev == "false" && onlineProd == "true" && (onlinePreview == "true"))
 					mode = true;
 
 				
@@ -863,7 +863,7 @@ namespace PURLGenerator
 		/// Writes one line per recipient, containing either the password or the address, in the
 		/// order of alPURLS.
 		/// </summary>
-		private static void writeOutPurlsFile(ArrayList alPURLS,string fileName, bool password)
+		private static void writeOutPurlsFile(ArrayList alPURLS,string fileName, bool writePasswords)
 		{
 			string filename = fileName.ToString().Trim();
 			string fileContent = "";
@@ -874,10 +874,10 @@ namespace PURLGenerator
 				{
 					ArrayList alTemp = (ArrayList)alPURLS[i];
 					string purl = alTemp[0].ToString();
-					string passwordd = alTemp[1].ToString();
-					if (password)
+					string password = alTemp[1].ToString();
+					if (writePasswords)
 					{
-						fileContent += passwordd;
+						fileContent += password;
 					}
 					else
 					{
@@ -1074,11 +1074,11 @@ namespace PURLGenerator
 			{
 				Console.Write(e.Message.ToString());
 				Console.Write(e.StackTrace.ToString());
-				string toto="There was an error trying to generate the EPS files after personalized URLs had been created.\n";
-				toto+=e.Message.ToString()+"\n";
-				toto+=e.StackTrace.ToString()+"\n";
+				string error="There was an error trying to generate the EPS files after personalized URLs had been created.\n";
+				error+=e.Message.ToString()+"\n";
+				error+=e.StackTrace.ToString()+"\n";
 
-				writeErrorLog(toto);
+				writeErrorLog(error);
 				System.Environment.Exit(-1);
 			}
 
