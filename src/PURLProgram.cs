@@ -78,11 +78,7 @@ namespace PURLGenerator
 			try
 			{
 				LWCServiceClient lwc = new LWCServiceClient();
-				string version = lwc.getVersion();
-				if (version.Length > 0)
-					return true;
-				else
-					return false;
+				return lwc.getVersion().Length > 0;
 			}
 			catch (Exception)
 			{
@@ -149,8 +145,7 @@ namespace PURLGenerator
 				byte[] data = new WebClient().DownloadData(purlLocation);
 				String str = System.Text.Encoding.UTF8.GetString(data);
 				System.IO.File.WriteAllText(CONST_LWC_LOCAL_RESULT_FILENAME, str);
-				ArrayList alPURLS = parsePURLs(CONST_LWC_LOCAL_RESULT_FILENAME);
-				return alPURLS; 
+				return parsePURLs(CONST_LWC_LOCAL_RESULT_FILENAME);
 			}
 			catch (Exception e)
 			{
@@ -246,14 +241,7 @@ namespace PURLGenerator
 			requestStream.Close();
 
 			WebResponse webResponse2 = httpWebRequest2.GetResponse();
-			Stream stream2 = webResponse2.GetResponseStream();
-			StreamReader reader2 = new StreamReader(stream2);
-
 			webResponse2.Close();
-			httpWebRequest2 = null;
-			webResponse2 = null;
-
-
 		}
 		/// <summary>
 		/// Sends the data file to the upload path under the name held in CONST_UPLOAD_FILENAME. The
@@ -477,7 +465,7 @@ namespace PURLGenerator
 				// Parameter names are upper-cased by readParametersFile, so the lookups below use
 				// upper case. A missing key returns null from the Hashtable, and ToString then
 				// throws into the catch.
-				Hashtable htParamsFile = readParametersFile(CommandLine["paramFile"].Trim().ToString());
+				Hashtable htParamsFile = readParametersFile(CommandLine["paramFile"].Trim());
 
 
 				API_KEY = htParamsFile["APIKEY"].ToString();
@@ -533,9 +521,7 @@ namespace PURLGenerator
 				
 				if (mode)
 				{
-					string fileName="";
-
-					fileName = CommandLine["dataSet"].ToString();
+					string fileName = CommandLine["dataSet"];
 
 					//on regarde d'abord si on a un cache avant de faire le transfert HTTP et les appels SOAP
 					ArrayList alPURLS = getFromCache(fileName, (prev=="true"));
@@ -547,8 +533,7 @@ namespace PURLGenerator
 					{
 						Console.WriteLine("Online mode: testing internet start");
 						//testing internet
-						bool test = connectedToInternet();
-						if (test == false)
+						if (!connectedToInternet())
 						{
 							writeErrorLog("You are not connected to the Internet.  You must change the mode to Offline.");
 							System.Environment.Exit(-1);
@@ -587,10 +572,9 @@ namespace PURLGenerator
 				else
 				{
 
-					ArrayList alPURLS = null;
 					// Offline addresses come from the name columns, and every entry gets the same
 					// fixed password.
-					alPURLS = parseLocalFile(CommandLine["dataSet"].ToString());
+					ArrayList alPURLS = parseLocalFile(CommandLine["dataSet"]);
 					if (OUTPURLS_FILENAME != null){
 						
 						bool bUsePassWith_PURLS = false;
@@ -686,11 +670,11 @@ namespace PURLGenerator
 				string[] lines = alltext.Split(new String[] { "\r\n" }, StringSplitOptions.None);
 				for (int i = 0; i < lines.Length; i++)
 				{
-					if (lines[i].ToString().IndexOf("=") > 0)
+					if (lines[i].IndexOf("=") > 0)
 					{
 						// Split on every '=', so the value is the text between the first and
 						// second '='.
-						string[] insideLine = lines[i].ToString().Trim().Split('=');
+						string[] insideLine = lines[i].Trim().Split('=');
 						string name = insideLine[0].Trim().ToUpper();
 						string value = insideLine[1].Trim();
 						// A repeated name makes Hashtable.Add throw, which logs an error and ends
@@ -753,7 +737,6 @@ namespace PURLGenerator
 				client.Endpoint.ListenUri = ur;
 				EndpointAddress ea = new EndpointAddress("http://" + apiURL + "/services/LWC");
 				client.Endpoint.Address = ea;
-				Credential wcc = new Credential();
 				CampaignLists cl = client.getLists(apiKey, (uint)CONST_LWC_CAMPAIGN_ID);
 				if (cl != null)
 				{
@@ -827,8 +810,7 @@ namespace PURLGenerator
 				return defaultValue;
 			else
 			try{
-				int ret =	  System.Convert.ToInt32(data.ToString());
-				return ret;
+				return System.Convert.ToInt32(data.ToString());
 			}
 			catch (Exception) { }
 			return defaultValue;
@@ -855,8 +837,7 @@ namespace PURLGenerator
 		/// </summary>
 		private static string getPercentageValue(object obj)
 		{
-			string cmyk_val_str = obj.ToString();
-			return (double.Parse(cmyk_val_str) / 100.0).ToString(CultureInfo.InvariantCulture);
+			return (double.Parse(obj.ToString()) / 100.0).ToString(CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
@@ -865,7 +846,7 @@ namespace PURLGenerator
 		/// </summary>
 		private static void writeOutPurlsFile(ArrayList alPURLS,string fileName, bool writePasswords)
 		{
-			string filename = fileName.ToString().Trim();
+			string filename = fileName.Trim();
 			string fileContent = "";
 			try
 			{
