@@ -169,12 +169,12 @@ namespace PURLGenerator
 			string boundary = "----------------------------" +
 				DateTime.Now.Ticks.ToString("x");
 
-			HttpWebRequest httpWebRequest2 = (HttpWebRequest)WebRequest.Create(url);
-			httpWebRequest2.ContentType = "multipart/form-data; boundary=" +
+			HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+			httpWebRequest.ContentType = "multipart/form-data; boundary=" +
 				boundary;
-			httpWebRequest2.Method = "POST";
-			httpWebRequest2.KeepAlive = true;
-			httpWebRequest2.Credentials =
+			httpWebRequest.Method = "POST";
+			httpWebRequest.KeepAlive = true;
+			httpWebRequest.Credentials =
 				System.Net.CredentialCache.DefaultCredentials;
 
 			Stream memStream = new System.IO.MemoryStream();
@@ -230,8 +230,8 @@ namespace PURLGenerator
 
 			// The body is buffered completely first so its length is known before
 			// GetRequestStream, which needs ContentLength already set.
-			httpWebRequest2.ContentLength = memStream.Length;
-			Stream requestStream = httpWebRequest2.GetRequestStream();
+			httpWebRequest.ContentLength = memStream.Length;
+			Stream requestStream = httpWebRequest.GetRequestStream();
 
 			memStream.Position = 0;
 			byte[] tempBuffer = new byte[memStream.Length];
@@ -240,8 +240,8 @@ namespace PURLGenerator
 			requestStream.Write(tempBuffer, 0, tempBuffer.Length);
 			requestStream.Close();
 
-			WebResponse webResponse2 = httpWebRequest2.GetResponse();
-			webResponse2.Close();
+			WebResponse webResponse = httpWebRequest.GetResponse();
+			webResponse.Close();
 		}
 		/// <summary>
 		/// Sends the data file to the upload path under the name held in CONST_UPLOAD_FILENAME. The
